@@ -684,6 +684,7 @@ namespace LogViewLib
 					AnalyzeLineW3C(pos, line, true);
 					break;
 				case LogFileFormat.Apache:
+				case LogFileFormat.NCSA:
 					AnalyzeLineApache(pos, line);
 					break;
 			}
@@ -988,9 +989,7 @@ namespace LogViewLib
 					req.IPAddress = pos_c_ip >= 0 ? split[pos_c_ip] : null;
 					req.Username = pos_cs_username >= 0 ? split[pos_cs_username] : null;
 					req.Method = pos_cs_method >= 0 ? split[pos_cs_method] : null;
-                    // The test is "> 0", so a cs-uri field in column 0 is treated as missing and
-                    // the stem/query fields are used instead.
-                    if (pos_cs_uri > 0)
+                    if (pos_cs_uri >= 0)
                     {
                         req.Url = split[pos_cs_uri];
                         int i = req.Url.IndexOf('?');
@@ -1081,7 +1080,7 @@ namespace LogViewLib
 
                     AnalyzeRequest(pos, req);
 				}
-                else if (!line.StartsWith("\0"))
+                else if (!line.StartsWith("\0", StringComparison.Ordinal))
                 {
                     errors++;
                 }
@@ -1109,7 +1108,7 @@ namespace LogViewLib
 			{
 				if (split.Length < 5)
 				{
-                    if (!line.StartsWith("\0"))
+                    if (!line.StartsWith("\0", StringComparison.Ordinal))
                     {
                         errors++;
                     }
@@ -2152,6 +2151,7 @@ namespace LogViewLib
 			pos_c_ip = -1;
 			pos_cs_username = -1;
 			pos_cs_method = -1;
+			pos_cs_uri = -1;
             pos_cs_uri_stem = -1;
             pos_cs_uri_query = -1;
 			pos_sc_status = -1;
