@@ -233,7 +233,8 @@ namespace LogViewLib
                     }
                 }
             }
-            return sb.ToString();
+            // IIS logs write an empty field as "-"; an empty string would split the line.
+            return first ? "-" : sb.ToString();
         }
 
         bool IsExcluded(string uri)

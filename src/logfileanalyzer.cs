@@ -1409,9 +1409,10 @@ namespace LogViewLib
                     session.positions = new ArrayList();
                 }
 			}
-            // positions is created only for new sessions while savePositions is true, so the flag
-            // must not be turned on partway through a file.
-            if (savePositions)
+            // positions is created only for new sessions while savePositions is true, and Close
+            // hands it on to Positions, so a session continued from an earlier file keeps the
+            // positions of that file.
+            if (savePositions && session.positions != null)
             {
                 session.positions.Add(pos);
             }
