@@ -7,8 +7,8 @@ namespace LogViewLib
     public class DnsResolver
     {
         /// <summary>
-        /// The static cache is shared by all instances and never expires. Dictionary is not
-        /// thread-safe, so the try/catch below swallows races when entries are added.
+        /// The static cache is shared by all instances and threads and never expires, so every
+        /// access to it is made under a lock on it.
         /// </summary>
         static Dictionary<string, string> dnsCache = new Dictionary<string, string>();
 
@@ -21,26 +21,36 @@ namespace LogViewLib
         /// </summary>
         public string Resolve(string ip,int timeout)
         {
-            if (dnsCache.ContainsKey(ip))
+            lock (dnsCache)
             {
-                return dnsCache[ip];
+                if (dnsCache.ContainsKey(ip))
+                {
+                    return dnsCache[ip];
+                }
             }
 
-            this.ip=ip;
+            // Each lookup has its own worker object, so a late worker of an earlier timed-out
+            // lookup cannot overwrite the name of this one.
+            DnsResolver job = new DnsResolver();
+            job.ip=ip;
 
-            name=ip;
+            job.name=ip;
 
-            Thread thread=new Thread(new ThreadStart(this.Start));
+            Thread thread=new Thread(new ThreadStart(job.Start));
             thread.Start();
             thread.Join(timeout);
+            string name = job.name;
 
-            try
+            lock (dnsCache)
             {
-                if(!dnsCache.ContainsKey(ip))
-                    dnsCache.Add(ip, name);
+                try
+                {
+                    if(!dnsCache.ContainsKey(ip))
+                        dnsCache.Add(ip, name);
+                }
+                catch
+                {}
             }
-            catch
-            {}
 
             return name;
         }

@@ -18,6 +18,7 @@ namespace LogViewLib
 
         public void Run()
         {
+            StreamReader sr = null;
             try
             {
                 IPRanges = new List<IPRange>();
@@ -25,7 +26,7 @@ namespace LogViewLib
                 TotalBytes = fi.Length;
                 BytesRead = 0;
 
-                StreamReader sr = new StreamReader(Filename, System.Text.Encoding.Default);
+                sr = new StreamReader(Filename, System.Text.Encoding.Default);
 
                 string[] values;
                 int i = 0;
@@ -47,7 +48,7 @@ namespace LogViewLib
                         // Progress fires every 200 accepted ranges, as a percentage of estimated
                         // bytes read over file length.
                         if (i % 200 == 0)
-                            Progress(this, new IPImporterEventArgs() { Progress = (int)(((double)BytesRead / TotalBytes) * 100) });
+                            Progress?.Invoke(this, new IPImporterEventArgs() { Progress = (int)(((double)BytesRead / TotalBytes) * 100) });
                     }
                 }
 
@@ -58,15 +59,17 @@ namespace LogViewLib
                 if (Cancel)
                 {
                     IPRanges = null;
-                    Finished(this, new IPImporterEventArgs() { Error = "Operation cancelled." });
+                    Finished?.Invoke(this, new IPImporterEventArgs() { Error = "Operation cancelled." });
                 }
                 else
-                    Finished(this, new IPImporterEventArgs());
+                    Finished?.Invoke(this, new IPImporterEventArgs());
             }
             catch (Exception ex)
             {
+                if (sr != null)
+                    sr.Close();
                 IPRanges = null;
-                Finished(this, new IPImporterEventArgs() { Error = ex.Message });
+                Finished?.Invoke(this, new IPImporterEventArgs() { Error = ex.Message });
             }
         }
 

@@ -55,6 +55,8 @@ namespace LogViewLib
 
         public void Run()
         {
+            List<LogfileReader> readers = new List<LogfileReader>();
+            StreamWriter writer = null;
             try
             {
                 // Determine total size
@@ -65,7 +67,6 @@ namespace LogViewLib
                 }
 
                 // Open source files
-                List<LogfileReader> readers = new List<LogfileReader>();
                 foreach (string filename in sourceFiles)
                 {
                     LogfileReader reader = new LogfileReader(filename, advanced);
@@ -99,7 +100,7 @@ namespace LogViewLib
                         defaultDate = readers[i].DefaultDate;
 
                 // Create writer
-                StreamWriter writer = new StreamWriter(targetFile, false, Encoding.Default);
+                writer = new StreamWriter(targetFile, false, Encoding.Default);
 
                 // Write header
                 writer.WriteLine("#Software: Telbera Logfile Merger");
@@ -115,6 +116,7 @@ namespace LogViewLib
                 // Do merge
                 int outputLines = 0;
                 int outputErrors = 0;
+                int writtenLines = 0;
 
                 while (true)
                 {
@@ -169,6 +171,7 @@ namespace LogViewLib
                             }
                         }
                         writer.WriteLine();
+                        writtenLines++;
                     }
 
                     read.ReadNext(ref outputErrors);
@@ -191,7 +194,7 @@ namespace LogViewLib
                 if (Cancel)
                     message = "Merging cancelled.";
                 else
-                    message = "Merging complete. " + outputLines.ToString() + " lines written, "
+                    message = "Merging complete. " + writtenLines.ToString() + " lines written, "
                         + outputErrors.ToString() + " errors.";
 
                 if (Finished != null)
@@ -200,6 +203,17 @@ namespace LogViewLib
             catch (Exception ex)
             {
                 ErrorMessage = ex.ToString();
+                // Release the files, so that the caller can remove or retry them.
+                foreach (LogfileReader reader in readers)
+                    reader.Cancel();
+                try
+                {
+                    if (writer != null)
+                        writer.Close();
+                }
+                catch
+                {
+                }
                 if (Finished != null)
                     Finished(this, new MergeEventArgs { Message = "An error occured: " + ex.Message });
             }
@@ -282,7 +296,15 @@ namespace LogViewLib
                 this.Filename = filename;
                 this.Advanced = advanced;
                 reader = new StreamReader(filename, Encoding.Default, false, 1000000);
-                ReadNext();
+                try
+                {
+                    ReadNext();
+                }
+                catch
+                {
+                    reader.Close();
+                    throw;
+                }
             }
             #endregion
 
@@ -332,6 +354,8 @@ namespace LogViewLib
 
                     lines++;
                     BytesRead += line.Length + 2;
+                    if (line.Length == 0)
+                        continue;
                     if (Advanced)
                         parts = LogFileAnalyzer.AdvancedSplit(line);
                     else

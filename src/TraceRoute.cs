@@ -59,6 +59,7 @@ namespace LogViewLib
                 sw.Start();
                 PingReply reply = pingSender.Send(address, timeout, new byte[1], options);
                 sw.Stop();
+                pingSender.Dispose();
                 string hostname = string.Empty;
                 // A timed-out hop has no reply address, so no name lookup is made.
                 if (reply.Address != null)

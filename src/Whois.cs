@@ -67,6 +67,7 @@ namespace LogViewLib
 
 		private static string QueryServer(string server, string query)
 		{
+			Socket s = null;
 
 			try
 			{  //socket io operations in .net can toss SocketExceptions
@@ -92,7 +93,7 @@ namespace LogViewLib
                 if (server.Contains("arin"))
                     query = "n " + query;
 
-                Socket s = new Socket(endpoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                s = new Socket(endpoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 s.Connect(endpoint);
                 // Timeouts are in milliseconds, so a stalled server ends the read after 5 seconds.
                 s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, WHOISTIMEOUT);
@@ -122,6 +123,13 @@ namespace LogViewLib
 			catch (SocketException e)
 			{
 				throw new Exception("Connect failed, " + e.Message, e);
+			}
+			finally
+			{
+				// The streams do not own the socket, so it is closed here, also after a failed
+				// write or read.
+				if (s != null)
+					s.Close();
 			}
 
 		}//query

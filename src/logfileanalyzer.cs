@@ -1801,6 +1801,18 @@ namespace LogViewLib
 									}
 									r.Count++;
 									p.ExternalEntryCount++;
+									// With web statistics on as well, their referer list is kept here.
+									if (webStatistics)
+									{
+										string wkey = rhost.Length > 250 ? rhost.Substring(0, 250) : rhost;
+										SuccessorInfo w = (SuccessorInfo)referer[wkey];
+										if (w == null)
+										{
+											w = new SuccessorInfo(wkey);
+											referer.Add(wkey, w);
+										}
+										w.Count++;
+									}
 								}
 								else
 								{
@@ -1865,10 +1877,9 @@ namespace LogViewLib
 						hours[hour].TotalPages++;
 					}
 				}
-				// When analyzeStreams is also on, analyzerlocation was already prefixed with the
-				// URL above and is prefixed a second time here, and both blocks update the same
-				// pages collection and LastPage.
-				if (req.IsScript && (statustype == 2 || req.Status == "304"))
+				// When analyzeStreams is also on, the block above has already counted the page in
+				// the same pages collection, and its referer.
+				if (!analyzeStreams && req.IsScript && (statustype == 2 || req.Status == "304"))
 				{
 					if (analyzerlocation == null)
 					{

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using LogViewLib;
 using Xunit;
 
@@ -51,11 +52,14 @@ namespace LogViewLib.Tests
             Assert.Equal("/home.aspx", ((PageInfo)sorted[0]).Key);
         }
 
-        [Fact]
-        public void WebStatisticsGiveHoursReferersAndPages()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void WebStatisticsGiveHoursReferersAndPages(bool analyzeStreams)
         {
             LogFileAnalyzer analyzer = new LogFileAnalyzer(HostSettings());
             analyzer.WebStatistics = true;
+            analyzer.AnalyzeStreams = analyzeStreams;
             TestLog.Run(analyzer, TestLog.Write(TestLog.IISFields,
                 TestLog.IIS("10:00:00", "10.0.0.1", "/home.aspx", referer: "http://www.search.com/q"),
                 TestLog.IIS("10:00:10", "10.0.0.1", "/logo.png"),
@@ -66,8 +70,9 @@ namespace LogViewLib.Tests
             CounterSet[] hours = analyzer.GetHours();
             Assert.Equal(new[] { 3, 2, 2, 1 }, new[] { hours[10].TotalHits, hours[10].TotalPages, hours[11].TotalHits, hours[11].TotalPages });
             Assert.Equal(new[] { "www.search.com" }, analyzer.GetReferer().AllKeys);
+            Assert.Equal(new[] { "/home.aspx", "/list.aspx" }, analyzer.GetPages().AllKeys.OrderBy(k => k));
             PageInfo home = (PageInfo)analyzer.GetPages()["/home.aspx"];
-            Assert.Equal(new[] { 2, 1, 1 }, new[] { home.EntryCount, home.NewEntryCount, home.SuccessorCount });
+            Assert.Equal(new[] { 2, 2, 1, 1 }, new[] { home.TotalCount, home.EntryCount, home.NewEntryCount, home.SuccessorCount });
         }
 
         [Fact]

@@ -35,7 +35,7 @@ namespace LogViewLib.Tests
             string target = TestLog.Write();
             string message = Merge(new LogfileMerger(new List<string> { first, second }, target, shrink, false));
 
-            Assert.Equal("Merging complete. 3 lines written, 0 errors.", message);
+            Assert.Equal("Merging complete. 2 lines written, 0 errors.", message);
             Assert.Equal(new[]
             {
                 "#Date: 2024-02-29 00:00:00",
