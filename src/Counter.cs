@@ -109,7 +109,7 @@ namespace LogViewLib
 							|| settings.IDDefinitions[n].ComputeSessionTotal)
 						{
 							NameObjectCollection counterList=(NameObjectCollection)idCounters[n];
-							NameObjectCollection ids=(NameObjectCollection)session.IDs[n];
+							NameObjectCollection ids=session.IDs[n];
 						
 							// A session that has no values for this ID has a null entry and is
 							// skipped.

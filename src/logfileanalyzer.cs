@@ -309,9 +309,9 @@ namespace LogViewLib
 			SessionCookie = settings.SessionCookie;
 			sessionField = settings.SessionField;
 			IPField = settings.IPField;
-            FlagDefinitions = new ArrayList((ICollection)settings.FlagDefinitions);
-            PathDefinitions = new ArrayList((ICollection)settings.PathDefinitions);
-            IDDefinitions = new ArrayList((ICollection)settings.IDDefinitions);
+            FlagDefinitions = new ArrayList(settings.FlagDefinitions);
+            PathDefinitions = new ArrayList(settings.PathDefinitions);
+            IDDefinitions = new ArrayList(settings.IDDefinitions);
 			cookielessSessions = settings.CookielessSessions;
             cleanUpInterval = new TimeSpan(0, 0, 5, 0, 0);
             savePositions = settings.SavePositions;
