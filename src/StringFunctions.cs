@@ -6,7 +6,7 @@ namespace LogViewLib
 {
     public class StringFunctions
     {
-        const byte UpperCase = 97;	// a
+        const byte LowerCaseStart = 97;	// a
         const byte CaseOffset = 0x20;	// 'a' - 'A'
 
         public static bool MatchesExt(string expression, string pattern)

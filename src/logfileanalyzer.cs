@@ -1567,7 +1567,7 @@ namespace LogViewLib
                     {
                         // Without a DisplayCode the first character of the name is used, so an
                         // empty flag name throws here and is caught by the caller as a line error.
-                        flag = f.Name.Substring(0, 1);
+                        flag = f.Name.Substring(0, DisplayFlagLength);
                     }
                     if (f.Display)
                     {
