@@ -114,8 +114,8 @@ namespace LogViewLib
                 writer.WriteLine();
 
                 // Do merge
-                int outputLines = 0;
-                int outputErrors = 0;
+                int readLines = 0;
+                int readErrors = 0;
                 int writtenLines = 0;
 
                 while (true)
@@ -174,10 +174,10 @@ namespace LogViewLib
                         writtenLines++;
                     }
 
-                    read.ReadNext(ref outputErrors);
-                    outputLines++;
+                    read.ReadNext(ref readErrors);
+                    readLines++;
 
-                    if (outputLines % 10000 == 0)
+                    if (readLines % 10000 == 0)
                         if (Progress != null)
                         {
                             long totalReadBytes = 0;
@@ -195,7 +195,7 @@ namespace LogViewLib
                     message = "Merging cancelled.";
                 else
                     message = "Merging complete. " + writtenLines.ToString() + " lines written, "
-                        + outputErrors.ToString() + " errors.";
+                        + readErrors.ToString() + " errors.";
 
                 if (Finished != null)
                     Finished(this, new MergeEventArgs { Message = message });

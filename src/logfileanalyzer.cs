@@ -509,7 +509,7 @@ namespace LogViewLib
             {
                 long dpos;
                 long fpos;
-                long lastpos;
+                long requestpos;
 
                 // Read finishes the pending line; the second Read after the index check loads the
                 // line at the current position, which is analyzed on the next call.
@@ -525,43 +525,23 @@ namespace LogViewLib
                 Read();
 
                 // determine position
-                lastpos = monitorAnalyzingSession.Positions[monitorIndex];
+                requestpos = monitorAnalyzingSession.Positions[monitorIndex];
 
                 // determine latest date definition before that position
-                fpos = -1;
+                dpos = -1;
                 for (int i = 0; i < monitorDateDefPositions.Length; i++)
                 {
-                    if (monitorDateDefPositions[i] >= lastpos)
+                    if (monitorDateDefPositions[i] >= requestpos)
                     {
                         break;
                     }
-                    fpos = monitorDateDefPositions[i];
+                    dpos = monitorDateDefPositions[i];
                 }
                 // process date definition if it hasn't been analyzed
-                if (fpos >= 0 && fpos != datedefpos)
+                if (dpos >= 0 && dpos != datedefpos)
                 {
                     // Re-reading the header must not overwrite the request just produced for the
                     // caller.
-                    RequestInfo monitorrequest = currentRequest;
-                    SetPos(fpos);
-                    Read();
-                    Read();
-                    currentRequest = monitorrequest;
-                }
-
-                // determine latest field definition before that position
-                dpos = -1;
-                for (int i = 0; i < monitorFieldDefPositions.Length; i++)
-                {
-                    if (monitorFieldDefPositions[i] >= lastpos)
-                    {
-                        break;
-                    }
-                    dpos = monitorFieldDefPositions[i];
-                }
-                // process field definition if it hasn't been analyzed
-                if (dpos >= 0 && dpos != fielddefpos)
-                {
                     RequestInfo monitorrequest = currentRequest;
                     SetPos(dpos);
                     Read();
@@ -569,8 +549,28 @@ namespace LogViewLib
                     currentRequest = monitorrequest;
                 }
 
+                // determine latest field definition before that position
+                fpos = -1;
+                for (int i = 0; i < monitorFieldDefPositions.Length; i++)
+                {
+                    if (monitorFieldDefPositions[i] >= requestpos)
+                    {
+                        break;
+                    }
+                    fpos = monitorFieldDefPositions[i];
+                }
+                // process field definition if it hasn't been analyzed
+                if (fpos >= 0 && fpos != fielddefpos)
+                {
+                    RequestInfo monitorrequest = currentRequest;
+                    SetPos(fpos);
+                    Read();
+                    Read();
+                    currentRequest = monitorrequest;
+                }
+
                 // finally jump to desired position
-                SetPos(lastpos);
+                SetPos(requestpos);
             }
         }
 
