@@ -183,8 +183,7 @@ namespace LogViewLib
                             long totalReadBytes = 0;
                             foreach (LogfileReader reader in readers)
                                 totalReadBytes += reader.BytesRead;
-                            double pct = totalReadBytes / (double)totalBytes * 100;
-                            Progress(this, new MergeEventArgs { Progress = (int)pct });
+                            Progress(this, new MergeEventArgs { Progress = (int)(totalReadBytes / (double)totalBytes * 100) });
                         }
                 }
 

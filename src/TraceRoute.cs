@@ -64,9 +64,7 @@ namespace LogViewLib
                 // A timed-out hop has no reply address, so no name lookup is made.
                 if (reply.Address != null)
                 {
-                    DnsResolver dnsResolver = new DnsResolver();
-
-                    hostname = dnsResolver.Resolve(reply.Address.ToString(), dnsTimeout);
+                    hostname = new DnsResolver().Resolve(reply.Address.ToString(), dnsTimeout);
 
                 }
                 return new TracertEntry()

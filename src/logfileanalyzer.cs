@@ -397,9 +397,8 @@ namespace LogViewLib
                     pages = new NameObjectCollection();
                     referer = new NameObjectCollection();
                     hours = new CounterSet[24];
-                    int i;
 
-                    for (i = 0; i < 24; i++)
+                    for (int i = 0; i < 24; i++)
                     {
                         hours[i] = new CounterSet("");
                     }
